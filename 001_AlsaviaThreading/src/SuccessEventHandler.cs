@@ -1,0 +1,7 @@
+namespace Alsavia.Threading
+{
+    /// <summary>
+    /// Signature of IBackgroundWorkManager.Success.
+    /// </summary>
+    public delegate void SuccessEventHandler(object sender, SuccessEventArgs args);
+}
