@@ -16,4 +16,9 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
   /// Lets ReRaiseException be marshalled through Control.BeginInvoke.
   /// </summary>
   internal delegate void RaiseExceptionDelegate(Exception e);
+
+  /// <summary>
+  /// Called when a background list fetch has completed.
+  /// </summary>
+  public delegate void ListFetchedEventHandler(object sender, ListFetchedEventArgs e);
 }
