@@ -268,7 +268,7 @@ namespace Tests
     {
       mCache.Control = Ui.Form;
       CodeList.Failure = new InvalidOperationException("database down");
-      var list = (CodeList)mCache.GetList(new CodeCriteria());
+      mCache.GetList(new CodeCriteria());
       // The cleared flag is the only trace on Mono, which keeps the exception re-raised through
       // Control.BeginInvoke in its async result.
       var args = Args();
@@ -277,7 +277,6 @@ namespace Tests
         mCache.GetList(new CodeCriteria(), args);
         return !args.CompletedSynchronously;
       });
-      CodeList.Failure = null;
     }
 
     [Fact]
