@@ -128,7 +128,8 @@ namespace Example
       }
       finally
       {
-        ReferenceListCache.Instance.Dispose();
+        // No fetch is pending once both callbacks ran, and the cache's Dispose only unregisters
+        // pending fetches, so only the work manager, whose threads keep the process alive, is disposed.
         WorkManager.Instance.Dispose();
       }
     }
