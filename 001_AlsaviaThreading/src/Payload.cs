@@ -98,7 +98,7 @@ namespace Alsavia.Threading
 
 			for (int i = 0; i < this.WorkMethodArgs.Length; i++)
 			{
-				if (! this.WorkMethodArgs[i].Equals(p.WorkMethodArgs[i]))
+				if (! object.Equals(this.WorkMethodArgs[i], p.WorkMethodArgs[i]))
 				{
 					return false;
 				}
@@ -107,10 +107,11 @@ namespace Alsavia.Threading
 			return true;
 		}
 
-		// Override the Object.GetHashCode method:
+		// Override the Object.GetHashCode method. Built from the work method and callback only,
+		// which Equals compares by reference, so equal payloads hash alike.
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return this.WorkMethod.GetHashCode() ^ this.CallBackMethod.GetHashCode();
 		}
 
 		public void UpdateMillisecondsElapsed(int latestTickCount)

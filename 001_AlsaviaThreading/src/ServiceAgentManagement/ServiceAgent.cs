@@ -76,10 +76,12 @@ namespace Alsavia.Threading.ServiceAgentManagement
         protected void OnWorkCompleted(object result)
         {
             // Raised on the calling thread. GenericUIWorkResponseAgent posts to its captured
-            // context before calling this.
-            if (mWorkCompleted != null)
+            // context before calling this. The field is read once, since another thread may
+            // remove the last handler.
+            WorkCompletedHandler handler = mWorkCompleted;
+            if (handler != null)
             {
-                mWorkCompleted(this, new WorkResultArgs { Result = result });
+                handler(this, new WorkResultArgs { Result = result });
             }
         }
 
