@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Alsavia.Threading;
+using Alsavia.Threading.Processor;
 using Alsavia.Threading.Queue;
 using Alsavia.Threading.ServiceAgentManagement;
 using OblaVo.CommonStructures;
@@ -174,6 +175,83 @@ namespace Tests
         }
 
         [Fact]
+        public void AtThePayloadCapTheRefusalReachesTheAgent()
+        {
+            using (var manager = new WorkManager())
+            {
+                manager.MaxPayloads = 1;
+                var agent = new GenericWorkResponseAgent(manager.MyServiceAgentRegistry);
+                var results = Inbox<object>.Listen(agent);
+                manager.DoBackgroundWorkQueued(RequestPriority.Normal, Method("Square"), agent.Guid, Callback, 1);
+                manager.DoBackgroundWorkQueued(RequestPriority.Normal, Method("Square"), agent.Guid, Callback, 2);
+                Assert.IsType<InvalidOperationException>(results.Take());
+            }
+
+            var registry = new ServiceAgentRegistry();
+            using (var manager = new BackgroundWorkManager(registry))
+            using (var wrapper = new BackgroundWorkWrapper(manager))
+            {
+                manager.MaxPayloads = 1;
+                var exceptions = new Inbox<Exception>();
+                wrapper.WorkException += (sender, args) => exceptions.Put(args.MyException);
+                wrapper.BeginWork(RequestPriority.Normal, Method("Square"), Ui.Invoke(() => new GenericWorkServiceAgent(wrapper, registry)), 1);
+                wrapper.BeginWork(RequestPriority.Normal, Method("Square"), Ui.Invoke(() => new GenericWorkServiceAgent(wrapper, registry)), 2);
+                Assert.IsType<InvalidOperationException>(exceptions.Take());
+            }
+        }
+
+        [Fact]
+        public void ThePayloadCountStaysRightWhileSubmissionsAndCompletionsOverlap()
+        {
+            var registry = new ServiceAgentRegistry();
+            using (var manager = new BackgroundWorkManager(registry))
+            {
+                var agent = new GenericWorkResponseAgent(registry);
+                int completed = 0;
+                agent.WorkCompleted += (sender, args) => System.Threading.Interlocked.Increment(ref completed);
+                manager.Start();
+                System.Threading.ThreadStart submit = () =>
+                {
+                    for (int i = 0; i < 20000; i++)
+                    {
+                        manager.SubmitPayload(NewPayload(RequestPriority.Normal, agent, "Square", i));
+                    }
+                };
+                new System.Threading.Thread(submit).Start();
+                submit();
+                Wait.Until(() => completed == 40000);
+                Assert.Equal(0, manager.CurrentPayloads);
+            }
+        }
+
+        [Fact]
+        public void DisposingTheRequestProcessorWaitsForACompletionInFlight()
+        {
+            var registry = new ServiceAgentRegistry();
+            var requests = new RequestQueue();
+            var waitHandle = new System.Threading.AutoResetEvent(false);
+            var inCallback = new System.Threading.ManualResetEventSlim();
+            var closedInCallback = new Inbox<bool>();
+            var processor = new RequestProcessor(requests, waitHandle, registry)
+            {
+                // Gives disposal half a second to close the wait handle that the completion still
+                // has to set.
+                ControllerCallBack = (p, result) =>
+                {
+                    inCallback.Set();
+                    closedInCallback.Put(System.Threading.SpinWait.SpinUntil(() => waitHandle.SafeWaitHandle.IsClosed, 500));
+                }
+            };
+            var payload = NewPayload(RequestPriority.Normal, new GenericWorkResponseAgent(registry), "Square", 2);
+            requests.Enqueue(payload, payload.Priority);
+            processor.Start();
+            Assert.True(inCallback.Wait(Wait.Timeout));
+            processor.Dispose();
+            Assert.False(closedInCallback.Take());
+            Wait.Until(() => waitHandle.SafeWaitHandle.IsClosed);
+        }
+
+        [Fact]
         public void StopHoldsRequestsAndStopResponseProcessorHoldsResults()
         {
             var registry = new ServiceAgentRegistry();
@@ -309,6 +387,35 @@ namespace Tests
             Assert.Null(lockFree.Dequeue());
             Assert.Throws<NotSupportedException>(() => lockFree.Enqueue("c", RequestPriority.High));
             Assert.Throws<NotSupportedException>(() => lockFree.Count);
+        }
+
+        [Fact]
+        public void LockFreeQueueKeepsEveryItemOfConcurrentProducers()
+        {
+            var queue = new LockFreeQueue<object>();
+            var go = new System.Threading.ManualResetEventSlim();
+            System.Threading.ThreadStart produce = () =>
+            {
+                go.Wait();
+                for (int i = 0; i < 100000; i++)
+                {
+                    queue.Enqueue(i);
+                }
+            };
+            var producers = new System.Threading.Thread[4];
+            for (int i = 0; i < producers.Length; i++)
+            {
+                producers[i] = new System.Threading.Thread(produce);
+                producers[i].Start();
+            }
+            go.Set();
+            Array.ForEach(producers, producer => producer.Join());
+            int received = 0;
+            while (queue.Dequeue() != null)
+            {
+                received++;
+            }
+            Assert.Equal(400000, received);
         }
 
         private class EmptyGuidAgent : ServiceAgent

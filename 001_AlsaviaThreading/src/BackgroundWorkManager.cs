@@ -22,6 +22,7 @@ namespace Alsavia.Threading
 		private readonly EventWaitHandle mRequestQueueWaitHandle = new AutoResetEvent(false);
 		private readonly EventWaitHandle mResponseQueueWaitHandle = new AutoResetEvent(false);
 		private int mProcessedPayloads;
+		private readonly object mCurrentPayloadsLock = new object();
 		private readonly RequestProcessor mRequestProcessor;
 		private readonly ResponseProcessor mResponseProcessor;
 		private bool mIsDisposed;
@@ -190,7 +191,10 @@ namespace Alsavia.Threading
 				// The queue is filled before the auto-reset event is signalled, so the woken
 				// processor finds the item.
 				mRequestQueueWaitHandle.Set();
-				CurrentPayloads++;
+				lock (mCurrentPayloadsLock)
+				{
+					CurrentPayloads++;
+				}
 				return true;
 			}
 			return false;
@@ -212,15 +216,22 @@ namespace Alsavia.Threading
 		{
 			mServiceAgentManager.PerformCallback(p, result, OnError);
 			// This decrement and the one in ServiceAgentNoLongerActive are the only places a
-			// submitted payload leaves the count.
-			CurrentPayloads--;
+			// submitted payload leaves the count. Both run on processor threads while SubmitPayload
+			// increments on the caller's, hence the lock.
+			lock (mCurrentPayloadsLock)
+			{
+				CurrentPayloads--;
+			}
 			OnProcessedPayloads();
 			OnProcessingTime(p);
 		}
 
 		private void ServiceAgentNoLongerActive()
 		{
-			CurrentPayloads--;
+			lock (mCurrentPayloadsLock)
+			{
+				CurrentPayloads--;
+			}
 		}
 
 		public void StartResponseProcessor()

@@ -271,14 +271,19 @@ namespace Alsavia.Threading
 			// Added before submission, so the guid is already tracked if the result arrives
 			// quickly.
 			mServiceAgents.Add(serviceAgent.Guid);
-			mBackgroundWorkManager.SubmitPayload(new Payload(
+			if (!mBackgroundWorkManager.SubmitPayload(new Payload(
 				priority,
 				workProxy,
 				serviceAgent.Guid,
 				new Threading.ServiceAgentManagement.ServiceAgentContext("WorkCompletedCallback"),
 				typeList,
 				dataList
-				));
+				)))
+			{
+				// At the MaxPayloads cap the work never runs. The refusal goes the way of a failed
+				// work method: WorkException, then the agent is unregistered and its guid dropped.
+				Sync(serviceAgent, new InvalidOperationException("The background work manager is at its MaxPayloads cap"));
+			}
 		}
 	}
 

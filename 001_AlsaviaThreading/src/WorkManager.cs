@@ -83,7 +83,15 @@ namespace Alsavia.Threading
         /// </summary>
         public void DoBackgroundWorkQueued(RequestPriority priority, ProxyContextBase workContext, Guid serviceAgentGuid, ServiceAgentContext callbackMethod, Type[] typeList, params Object[] dataList)
         {
-            mBackgroundWorkManager.SubmitPayload(new Payload(priority, workContext, serviceAgentGuid, callbackMethod, typeList, dataList));
+            var payload = new Payload(priority, workContext, serviceAgentGuid, callbackMethod, typeList, dataList);
+            // At the MaxPayloads cap the work never runs, so the agent receives the refusal as its
+            // result, as it would a work method's exception.
+            if (!mBackgroundWorkManager.SubmitPayload(payload))
+            {
+                new ServiceAgentManager(mServiceAgentRegistry).PerformCallback(payload,
+                    new InvalidOperationException("The background work manager is at its MaxPayloads cap"),
+                    delegate(ref Exception ex) { OnError(ex); });
+            }
         }
         #endregion
 

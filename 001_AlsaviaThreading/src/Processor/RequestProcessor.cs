@@ -134,21 +134,26 @@ namespace Alsavia.Threading.Processor
             {
                 invokeResult = e;
             }
+            result.AsyncWaitHandle.Close();
 
-            // Once terminated, the count, the callback and the wake-up are all skipped.
-            if (!mTerminated)
+            // Once terminated, the count, the callback and the wake-up are all skipped. The lock
+            // keeps disposal from closing the wait handle between the check and the Set.
+            lock (mAsyncHandlesLock)
             {
-                lock (mThreadCountLock)
+                if (!mTerminated)
                 {
-                    mThreadCount--;
+                    lock (mThreadCountLock)
+                    {
+                        mThreadCount--;
+                    }
+                    var workPayload = (Payload)asyncResult.AsyncState;
+                    if (workPayload != null && ControllerCallBack != null)
+                    {
+                        ControllerCallBack(workPayload, invokeResult);
+                    }
+                    // Wakes the processor so it can dequeue again now that a slot is free.
+                    mWaitHandle.Set();
                 }
-                var workPayload = (Payload)asyncResult.AsyncState;
-                if (workPayload != null && ControllerCallBack != null)
-                {
-                    ControllerCallBack(workPayload, invokeResult);
-                }
-                // Wakes the processor so it can dequeue again now that a slot is free.
-                mWaitHandle.Set();
             }
         }
 

@@ -2,7 +2,8 @@ namespace Alsavia.Threading.Queue
 {
     /// <summary>
     /// Linked queue that always keeps a sentinel node at head, so the first real item is head.Next.
-    /// Priority enqueue and Count throw NotSupportedException.
+    /// Any number of threads may enqueue while one thread dequeues. Priority enqueue and Count
+    /// throw NotSupportedException.
     /// </summary>
     public class LockFreeQueue<T> : IThreadSafeQueue<T>
     {
@@ -11,8 +12,8 @@ namespace Alsavia.Threading.Queue
 
         public LockFreeQueue()
         {
-            // With the sentinel, head == tail means empty, and Enqueue never needs a special case
-            // for the first item.
+            // With the sentinel, a null head.Next means empty, and Enqueue never needs a special
+            // case for the first item.
             head = new SingleLinkNode<T>();
             tail = head;
         }
@@ -24,8 +25,9 @@ namespace Alsavia.Threading.Queue
         public void Enqueue(T item)
         {
             var newNode = new SingleLinkNode<T> { Item = item };
-            tail.Next = newNode;
-            tail = newNode;
+            // The swap gives each producer its own predecessor, so no link is lost. Until that
+            // predecessor's Next is set, Dequeue sees the queue end before the new node.
+            System.Threading.Interlocked.Exchange(ref tail, newNode).Next = newNode;
         }
 
         /// <summary>
@@ -41,12 +43,12 @@ namespace Alsavia.Threading.Queue
         /// <summary>
         /// Dequeue an item from the lock free queue
         /// </summary>
-        /// <returns>If the head = tail then default(T) is returned, otherwise dequeued item is returned</returns>
+        /// <returns>If head.Next is null then default(T) is returned, otherwise dequeued item is returned</returns>
         public T Dequeue()
         {
             // An empty queue returns default(T), which is null for reference types, instead of
             // throwing.
-            if (head == tail)
+            if (head.Next == null)
                 return default(T);
             var node = head;
             var element = node.Next.Item;
