@@ -19,11 +19,18 @@ namespace Tests
   {
     public static string[] Source = { "a", "b" };
     public static Exception Failure;
+    /// <summary>
+    /// Thrown on construction, which the data portal stand-in does not wrap in a
+    /// DataPortalException, as a transport would not.
+    /// </summary>
+    public static Exception ConstructionFailure;
     public static readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
     public static Thread LastReplaceThread;
 
     public CodeList()
     {
+      if (ConstructionFailure != null)
+        throw ConstructionFailure;
     }
 
     public CodeList(params string[] items)
@@ -123,6 +130,7 @@ namespace Tests
       mCache.AlwaysFetchFromDB = false;
       mCache.Control = null;
       CodeList.Failure = null;
+      CodeList.ConstructionFailure = null;
       Session2.Location = null;
     }
 
@@ -271,6 +279,24 @@ namespace Tests
       mCache.GetList(new CodeCriteria());
       // The cleared flag is the only trace on Mono, which keeps the exception re-raised through
       // Control.BeginInvoke in its async result.
+      var args = Args();
+      Wait.Until(() =>
+      {
+        mCache.GetList(new CodeCriteria(), args);
+        return !args.CompletedSynchronously;
+      });
+    }
+
+    [Fact]
+    public void AFetchFailingOutsideTheDataPortalIsFetchedAgainNextTime()
+    {
+      mCache.GetList(new CodeCriteria(), Args());
+      mFetched.Take();
+      CodeList.ConstructionFailure = new TimeoutException("the portal timed out");
+      mCache.AlwaysFetchFromDB = true;
+      mCache.GetList(new CodeCriteria());
+      mCache.AlwaysFetchFromDB = false;
+
       var args = Args();
       Wait.Until(() =>
       {

@@ -90,7 +90,7 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
         mListRegistry.SetListFetched(criteria.ObjectType, true);
         try
         {
-          Session2.Instance().BeginGetList(criteria, new AsyncCallback(GetListComplete),
+          Session2.Instance().BeginGetList(criteria, delegate(IAsyncResult ar) { GetListComplete(ar, criteria.ObjectType); },
            completionArgs == null ? null : completionArgs.CompleteCallback );
 
         }
@@ -124,7 +124,8 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
     /// for this implementation of the GetListComplete(IAsyncResult) method. 
     /// The expectation is that consumers are going to query the ListRegistry using GetCachedList(String)
     /// for an updated copy of the requested list. </param>
-    private void GetListComplete(IAsyncResult ar)
+    /// <param name="listType">The list type that was requested, whose fetched flag a failure clears.</param>
+    private void GetListComplete(IAsyncResult ar, Type listType)
     {
 
       //The AsyncState is the completionArgs object initially passed into GetList(CriteriaBase, GetListArgs) method 
@@ -149,20 +150,24 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
       }
       catch (Exception ex)
       {
-        // Only a DataPortalException clears the fetched flag, keyed by its business object's type,
-        // so a later GetList retries. Other failures leave the flag set.
+        // A failure clears the fetched flag, so a later GetList retries: keyed by the business
+        // object's type for a DataPortalException, by the requested list type for any other
+        // failure, such as a timeout.
         if (ex.InnerException is DataPortalException)
         {
           DataPortalException dpex = (DataPortalException)ex.InnerException; 
           mListRegistry.SetListFetched(dpex.BusinessObject.GetType(), false);
         }
+        else
+          mListRegistry.SetListFetched(listType, false);
         
         RaiseExceptionDelegate workingMethod = ReRaiseException;
         // BeginInvoke lets the rethrow surface on the control's thread instead of the callback
-        // thread.
+        // thread. Without a Control nothing could catch it on the callback thread, so it is not
+        // raised again.
         if (Control != null && Control.InvokeRequired)
           Control.BeginInvoke(workingMethod, new object[] { ex }); // This is the callback from the BeginxxxMethod
-        else
+        else if (Control != null)
           workingMethod(ex);
       }
     }
