@@ -148,6 +148,19 @@ namespace Tests
       return new GetListArgs { CompleteCallback = (sender, e) => mFetched.Put(e) };
     }
 
+    /// <summary>
+    /// Waits for the fetched flag to be cleared: a GetList by criteria then fetches again.
+    /// </summary>
+    private void WaitUntilGetListFetchesAgain()
+    {
+      var args = Args();
+      Wait.Until(() =>
+      {
+        mCache.GetList(new CodeCriteria(), args);
+        return !args.CompletedSynchronously;
+      });
+    }
+
     [Fact]
     public void GetListByCriteriaReturnsAnEmptyListThatTheBackgroundFetchFills()
     {
@@ -279,12 +292,7 @@ namespace Tests
       mCache.GetList(new CodeCriteria());
       // The cleared flag is the only trace on Mono, which keeps the exception re-raised through
       // Control.BeginInvoke in its async result.
-      var args = Args();
-      Wait.Until(() =>
-      {
-        mCache.GetList(new CodeCriteria(), args);
-        return !args.CompletedSynchronously;
-      });
+      WaitUntilGetListFetchesAgain();
     }
 
     [Fact]
@@ -297,12 +305,7 @@ namespace Tests
       mCache.GetList(new CodeCriteria());
       mCache.AlwaysFetchFromDB = false;
 
-      var args = Args();
-      Wait.Until(() =>
-      {
-        mCache.GetList(new CodeCriteria(), args);
-        return !args.CompletedSynchronously;
-      });
+      WaitUntilGetListFetchesAgain();
     }
 
     [Fact]
