@@ -35,8 +35,7 @@ namespace Alsavia.Threading
             }
             // Each invocation gets a new instance built with the class's public parameterless
             // constructor.
-            var returnObject = Activator.CreateInstance(assemblyName, className);
-            return returnObject.Unwrap();
+            return Activator.CreateInstance(assemblyName, className).Unwrap();
         }
 
         protected override Type GetInvokeType(object invokeTarget)

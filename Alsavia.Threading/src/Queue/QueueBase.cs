@@ -24,7 +24,7 @@ namespace Alsavia.Threading.Queue
             lock (mLock)
             {
                 // The priority is boxed to IComparable for the inner queue's ordering.
-                mItems.Enqueue(item, ((IComparable)priority));
+                mItems.Enqueue(item, priority);
             }
         }
 

@@ -92,8 +92,7 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
 
     internal void AddListToCache(ReadOnlyCollectionBase list, bool isFetched)
     {
-      Type lookupListType = list.GetType();
-      AddListToCache(lookupListType.ToString(), list, isFetched);
+      AddListToCache(list.GetType().ToString(), list, isFetched);
     }
 
     internal void AddListToCache(string listTypeName, ReadOnlyCollectionBase list, bool isFetched)

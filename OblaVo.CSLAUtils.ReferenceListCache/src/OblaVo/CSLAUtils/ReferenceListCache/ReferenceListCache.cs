@@ -111,7 +111,7 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
     ///<exception cref="ArgumentNullException">criteria is null</exception> 
     public ReadOnlyCollectionBase GetList(CriteriaBase criteria)
     {
-      return GetList(criteria, (GetListArgs)null);
+      return GetList(criteria, null);
     }
 
 		/// <summary>
@@ -312,7 +312,7 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
     ///<exception cref="DataPortalException" />
     public ReadOnlyCollectionBase GetList(string listTypeName)
     {
-      return GetList(listTypeName, (GetListArgs)null);
+      return GetList(listTypeName, null);
     }
 
     /// <summary>
