@@ -21,12 +21,12 @@ namespace Alsavia.Threading.Queue
         public override ResponseQueueMessage Dequeue()
         {
             // As in RequestQueue, a queue emptied between Count and Dequeue still gives null.
-            ResponseQueueMessage dequeuePayload = Count > 0 ? base.Dequeue() : null;
-            if (dequeuePayload != null)
+            ResponseQueueMessage dequeuedMessage = Count > 0 ? base.Dequeue() : null;
+            if (dequeuedMessage != null)
             {
-                dequeuePayload.Payload.UpdateMillisecondsElapsed(System.Environment.TickCount);
+                dequeuedMessage.Payload.UpdateMillisecondsElapsed(System.Environment.TickCount);
             }
-            return dequeuePayload;
+            return dequeuedMessage;
         }
     }
 }
