@@ -429,11 +429,11 @@ namespace OblaVo.CSLAUtils.ReferenceListCache
       serviceAgent.WorkCompleted += ListFetchRequestCompleted;
       // The Guid is tracked so Dispose can unregister agents still pending.
       mServiceAgents.Add(serviceAgent.Guid);
-      // The factory method and the agent callback are named by strings, so renaming either one
-      // must be matched here. listKey is the argument passed to GetLookupList.
+      // The factory method is named by a string, so renaming it must be matched here. listKey is
+      // the argument passed to GetLookupList.
       WorkManager.Instance.DoBackgroundWorkQueued(RequestPriority.Normal,
       new InstanceWorkMethodProxyContext(ReferenceListFactory, "GetLookupList") , serviceAgent.Guid ,
-      new ServiceAgentContext("WorkCompletedCallback") , listKey);
+      new ServiceAgentContext(GenericWorkResponseAgent.CallbackMethodName) , listKey);
     }
 
     /// <summary>
